@@ -51,7 +51,7 @@ namespace StandTurn
 
     internal static Vector3 Axis(ItemStand stand, Transform parent)
     {
-      Vector3 axis = stand.m_orientationType == ItemStand.Orientation.WallAttached ? Plugin.Instance.HorizontalAxis.Value : Plugin.Instance.VerticalAxis.Value;
+      Vector3 axis = stand.m_orientationType == ItemStand.Orientation.HorizontalTopOnly ? Plugin.Instance.HorizontalAxis.Value : Plugin.Instance.VerticalAxis.Value;
       // A near-zero configured axis cannot be normalized, so it falls back to up.
       if (axis.sqrMagnitude < 0.001f) axis = Vector3.up;
       // The configured axis is in the stand's local space. It is mapped to world space and then
@@ -62,7 +62,7 @@ namespace StandTurn
     internal static Quaternion RotationFrame(ItemStand stand, Transform parent)
     {
       Vector3 axis = Axis(stand, parent);
-      Vector3 forwardAxis = stand.m_orientationType == ItemStand.Orientation.WallAttached ? Vector3.forward : Vector3.up;
+      Vector3 forwardAxis = stand.m_orientationType == ItemStand.Orientation.HorizontalTopOnly ? Vector3.forward : Vector3.up;
       Vector3 forward = parent.InverseTransformDirection(stand.transform.TransformDirection(forwardAxis));
       forward = Vector3.ProjectOnPlane(forward, axis);
       // If the forward hint is parallel to the axis, its projection is near zero. The stand's
