@@ -116,7 +116,7 @@ public class Player : Humanoid
   public void UseHotbarItem(int index)
   {
     ItemDrop.ItemData item = GetInventory().GetItemAt(index - 1);
-    ItemStand stand = m_hovering ? m_hovering.GetComponentInParent<ItemStand>() : null;
+    ItemStand stand = HoveredStand();
     if (item != null && stand) stand.UseItem(this, item);
   }
 
@@ -135,13 +135,14 @@ public class Player : Humanoid
   {
     if (this != m_localPlayer || !TakeInput()) return;
     for (int i = 1; i <= 8; i++) if (ZInput.GetButtonDown("Hotbar" + i)) UseHotbarItem(i);
-    ItemStand stand = m_hovering ? m_hovering.GetComponentInParent<ItemStand>() : null;
+    ItemStand stand = HoveredStand();
     if (stand && ZInput.GetButtonDown("Use")) stand.Interact(this, false, false);
     var move = new Vector3(Axis("Right", "Left"), 0f, Axis("Forward", "Backward"));
     SetControls(move, ZInput.GetButtonDown("Attack"), ZInput.GetButton("Attack"), false, false, ZInput.GetButtonDown("Block"), ZInput.GetButton("Block"),
       ZInput.GetButtonDown("Jump") || ZInput.GetButtonDown("JoyJump"), false, false, false, false);
   }
 
+  ItemStand HoveredStand() { return m_hovering ? m_hovering.GetComponentInParent<ItemStand>() : null; }
   static float Axis(string positive, string negative) { return (ZInput.GetButton(positive) ? 1f : 0f) - (ZInput.GetButton(negative) ? 1f : 0f); }
 }
 
