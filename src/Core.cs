@@ -172,7 +172,7 @@ namespace StandTurn
         {
           if (!(device is Keyboard || device is Mouse || device is Gamepad)) continue;
           foreach (InputControl control in device.allControls)
-            if (control is ButtonControl button && !AllowsControl(button) && button.isPressed) snapshot.OtherHeld = true;
+            if (control is ButtonControl button && !(button is AnyKeyControl) && !AllowsControl(button) && button.isPressed) snapshot.OtherHeld = true;
         }
         return snapshot;
       }

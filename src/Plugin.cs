@@ -142,7 +142,7 @@ namespace StandTurn
                 var view = GameAccess.View(session.Stand);
                 // Without ownership, the request is sent and Commit waits for the Waiting branch
                 // above.
-                if (view.IsOwner()) Commit(); else view.InvokeRPC("RPC_RequestOwn");
+                if (view.IsOwner()) Commit(); else view.InvokeRPC("RequestOwn");
             }
         }
 

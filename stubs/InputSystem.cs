@@ -27,8 +27,9 @@ namespace UnityEngine.InputSystem
   {
     public static Keyboard current { get; } = new Keyboard();
     readonly Dictionary<Key, KeyControl> keys = new Dictionary<Key, KeyControl>();
+    public readonly AnyKeyControl anyKey;
 
-    public Keyboard() { foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) keys[key] = Add(new KeyControl()); }
+    public Keyboard() { foreach (Key key in Enum.GetValues<Key>()) if (key != Key.None) keys[key] = Add(new KeyControl()); anyKey = Add(new AnyKeyControl()); }
 
     public KeyControl this[Key key] { get { return keys[key]; } }
     public KeyControl escapeKey { get { return this[Key.Escape]; } }
@@ -85,7 +86,7 @@ namespace UnityEngine.InputSystem.Controls
 {
   public class ButtonControl : InputControl
   {
-    bool held;
+    internal bool held;
     int downFrame = -1, upFrame = -1;
     internal float downTime = float.NegativeInfinity;
 
@@ -96,7 +97,7 @@ namespace UnityEngine.InputSystem.Controls
     public void Press() { InputSystem.queued.Add(() => Set(true)); }
     public void Release() { InputSystem.queued.Add(() => Set(false)); }
 
-    void Set(bool down)
+    internal virtual void Set(bool down)
     {
       if (held == down) return;
       held = down;
@@ -105,7 +106,13 @@ namespace UnityEngine.InputSystem.Controls
     }
   }
 
-  public sealed class KeyControl : ButtonControl { }
+  public sealed class KeyControl : ButtonControl
+  {
+    // The keyboard's anyKey is held while any of its keys is.
+    internal override void Set(bool down) { base.Set(down); var keyboard = (Keyboard)parent; keyboard.anyKey.Set(keyboard.allControls.Exists(control => control is KeyControl key && key.held)); }
+  }
+
+  public sealed class AnyKeyControl : ButtonControl { }
 
   public class Vector2Control : InputControl
   {

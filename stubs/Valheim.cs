@@ -48,7 +48,8 @@ public class ZNetView : MonoBehaviour
   public bool IsValid() { return this && m_zdo != null; }
   public ZDO GetZDO() { return m_zdo; }
   public bool IsOwner() { return m_owner; }
-  public void InvokeRPC(string method, params object[] parameters) { if (method == "RPC_RequestOwn") m_ownRequested = true; }
+  // The stand registers its ownership request under "RequestOwn"; other names reach no handler.
+  public void InvokeRPC(string method, params object[] parameters) { if (method == "RequestOwn") m_ownRequested = true; }
 }
 
 public class ItemDrop : MonoBehaviour

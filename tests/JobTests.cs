@@ -147,7 +147,7 @@ namespace StandTurn.Tests
       Mouse.current.leftButton.Press();
       World.Frames(1);
       Assert.False(world.Player.m_attack || world.Player.m_attackHold);
-      foreach (InputControl control in keys.allControls.Concat(Mouse.current.allControls)) (control as ButtonControl)?.Release();
+      foreach (ButtonControl button in new[] { keys[Key.Space], keys[Key.E], keys[Key.Digit3], keys[Key.Q], Mouse.current.leftButton }) button.Release();
       World.Frames(1);
       Assert.True(Plugin.BlockActions);
       World.Frames(1);
