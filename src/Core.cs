@@ -39,10 +39,10 @@ namespace StandTurn
     /// stands whose item cannot be removed are never supported.
     /// </summary>
     internal static bool Supported(ItemStand stand) { if (!Valid(stand) || stand.m_guardianPower || !stand.m_canBeRemoved) return false; string name = stand.gameObject.name.Replace("(Clone)", "").Trim(); return name == "itemstand" || name == "itemstandh"; }
-    internal static float ReadAngle(ItemStand stand) { return AngleMath.Normalize(View(stand).GetZDO().GetFloat("StandTurn.Angle.v1", 0)); }
-    internal static FacingRotation ReadFacing(ItemStand stand) { return ReadQuaternion(stand, "StandTurn.Facing.v1"); }
-    internal static FacingRotation ReadRotation(ItemStand stand) { return ReadQuaternion(stand, "StandTurn.Rotation.v1"); }
-    internal static Vector3 ReadOffset(ItemStand stand) { Vector3 offset = View(stand).GetZDO().GetVec3("StandTurn.Offset.v1", Vector3.zero); return new Vector3(PositionMath.Clean(offset.x), PositionMath.Clean(offset.y), PositionMath.Clean(offset.z)); }
+    internal static float ReadAngle(ItemStand stand) { return AngleMath.Normalize(View(stand).GetZDO().GetFloat(Plugin.AngleKey, 0)); }
+    internal static FacingRotation ReadFacing(ItemStand stand) { return ReadQuaternion(stand, Plugin.FacingKey); }
+    internal static FacingRotation ReadRotation(ItemStand stand) { return ReadQuaternion(stand, Plugin.RotationKey); }
+    internal static Vector3 ReadOffset(ItemStand stand) { Vector3 offset = View(stand).GetZDO().GetVec3(Plugin.OffsetKey, Vector3.zero); return new Vector3(PositionMath.Clean(offset.x), PositionMath.Clean(offset.y), PositionMath.Clean(offset.z)); }
     /// <summary>
     /// A zero-length or non-finite stored value falls back to identity through Normalized.
     /// </summary>

@@ -64,7 +64,7 @@ namespace StandTurn
                 "Surface normal in horizontal stand ROOT local coordinates. Restart after changes. Default: 0,1,0.");
             // If any patch fails to apply, the patches already applied are removed and the
             // component is disabled, so Update never runs against a half-patched game.
-            try { harmony = new Harmony(Id); harmony.PatchAll(typeof(Plugin).Assembly); Logger.LogInfo("Item Stand Rotation 0.5.1 loaded. Game: " + Version.GetVersionString(false)); }
+            try { harmony = new Harmony(Id); harmony.PatchAll(typeof(Plugin).Assembly); Logger.LogInfo("Item Stand Rotation " + ModVersion + " loaded. Game: " + Version.GetVersionString(false)); }
             catch (Exception e) { harmony?.UnpatchSelf(); enabled = false; Logger.LogError("StandTurn could not bind to this game version; disabled. " + e); }
         }
 
