@@ -90,7 +90,7 @@ namespace StandTurn
                 // finish one session and open another.
                 if (!BlockActions && input.Edit)
                 {
-                    var hover = ((Humanoid)player).GetHoverObject();
+                    var hover = player.GetHoverObject();
                     var stand = hover ? hover.GetComponentInParent<ItemStand>() : null;
                     if (GameAccess.Supported(stand) && stand.HaveAttachment()) BeginEdit(stand);
                 }
@@ -119,10 +119,10 @@ namespace StandTurn
             }
             if (input.CycleAxis) session.Axis = (session.Axis + 1) % 3;
             if (input.Turn && !session.Moving) session.Rotation = session.Rotation.TurnFixed(session.Axis, 90f);
-            { float wheel = input.Wheel, rotation = input.Fine ? fineStep.Value : step.Value;
+            { float wheel = input.Wheel;
               // Offset is a field of a class, so the indexer writes into the stored vector itself.
               if (session.Moving) session.Offset[session.Axis] = PositionMath.Scroll(session.Offset[session.Axis], wheel, input.Fine ? fineMoveStep.Value : moveStep.Value);
-              else if (!float.IsNaN(wheel) && !float.IsInfinity(wheel) && wheel != 0f) session.Rotation = session.Rotation.TurnFixed(session.Axis, Math.Sign(wheel) * rotation); }
+              else if (!float.IsNaN(wheel) && !float.IsInfinity(wheel) && wheel != 0f) session.Rotation = session.Rotation.TurnFixed(session.Axis, Math.Sign(wheel) * (input.Fine ? fineStep.Value : step.Value)); }
             // In attach mode the pose is shown on the Ghost. In edit mode it is applied to the
             // Existing visual.
             session.Ghost?.SetPose(session.Angle, session.Facing, session.Rotation, session.Offset);
@@ -211,7 +211,7 @@ namespace StandTurn
                 GameAccess.ReadAngle(s.Stand) != s.SavedAngle || !GameAccess.ReadFacing(s.Stand).SameOrientation(s.SavedFacing) || !GameAccess.ReadRotation(s.Stand).SameOrientation(s.SavedRotation) || !GameAccess.ReadOffset(s.Stand).Equals(s.SavedOffset)) return false;
             // An attach needs the stand still empty and the item still in the inventory and
             // attachable.
-            if (!s.Editing) return !s.Stand.HaveAttachment() && ((Humanoid)player).GetInventory().ContainsItem(s.Item) && GameAccess.CanAttach(s.Stand, s.Item);
+            if (!s.Editing) return !s.Stand.HaveAttachment() && player.GetInventory().ContainsItem(s.Item) && GameAccess.CanAttach(s.Stand, s.Item);
             var zdo = GameAccess.View(s.Stand).GetZDO();
             return s.Stand.HaveAttachment() && s.Stand.GetAttachedItem() == s.ItemHash &&
                    zdo.GetInt(ZDOVars.s_variant) == s.Variant && zdo.GetInt(ZDOVars.s_quality, 1) == s.Quality;
@@ -236,7 +236,7 @@ namespace StandTurn
                     // This flag lets StandUsePatch pass the call through to the game's own attach.
                     // The finally block always clears it, so later uses are intercepted again.
                     AllowVanillaAttach = true;
-                    if (s.Stand.UseItem((Humanoid)player, s.Item)) GameAccess.UpdateAttach(s.Stand);
+                    if (s.Stand.UseItem(player, s.Item)) GameAccess.UpdateAttach(s.Stand);
                     // Success is judged by what the stand actually holds, not by the return value
                     // of UseItem.
                     ok = s.Stand.HaveAttachment() && s.Stand.GetAttachedItem() == s.ItemHash;
